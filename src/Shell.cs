@@ -97,7 +97,7 @@ sealed class Shell : ApplicationContext
             var status = state["status"] as Dictionary<string, object?>;
             // Protection counts as on only for a boolean true. A missing value or any other type
             // shows as off.
-            var protect = status?["protected"] is bool b && b;
+            var protect = status != null && status.TryGetValue("protected", out var p) && p is bool b && b;
             tray.Icon = protect ? iconOn : iconOff;
             tray.Text = protect ? "Sweep: protection is enabled" : "Sweep: not protecting";
             var ev = await Get("/api/events?since=" + lastEvent);
@@ -106,10 +106,10 @@ sealed class Shell : ApplicationContext
             // not announced.
             if (!first && ev["notify"] is true)
             {
-                if (ev["events"] is object[] fresh && fresh.Length > 0)
+                if (ev["events"] is System.Collections.IList fresh && fresh.Count > 0)
                 {
                     // Only the newest block in the batch gets a balloon.
-                    var host = (fresh[fresh.Length - 1] as Dictionary<string, object?>)?["host"] as string;
+                    var host = (fresh[fresh.Count - 1] as Dictionary<string, object?>)?["host"] as string;
                     tray.ShowBalloonTip(5000, "Sweep blocked a dangerous site",
                         $"{host} is on the list of known phishing and scam sites.",
                         ToolTipIcon.Warning);
