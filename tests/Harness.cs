@@ -36,7 +36,8 @@ static class Service
     }
 
     /// <summary>Sets what the service answers, under a fresh token that the file holds too.</summary>
-    internal static void Reset(string state, string events)
+    internal static void Reset(string state = "{\"status\": {\"protected\": true}}",
+        string events = "{\"last\": 0, \"notify\": true, \"sound\": false, \"events\": []}")
     {
         (State, Events, Token) = (state, events, Guid.NewGuid().ToString("N"));
         File.WriteAllText(TokenFile, Token);
@@ -77,8 +78,10 @@ sealed class App : IDisposable
         built.Wait();
     }
 
-    internal T Get<T>(string field) =>
-        (T)typeof(Shell).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Shell);
+    internal static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner);
+
+    internal T Get<T>(string field) => Field<T>(Shell, field);
 
     internal NotifyIcon Tray => Get<NotifyIcon>("tray");
 

@@ -7,14 +7,12 @@ namespace Sweep;
 
 public class TrayTests
 {
-    const string NoEvents = "{\"last\": 0, \"notify\": true, \"sound\": false, \"events\": []}";
-
     static string Text(App app) => app.Do(() => app.Tray.Text);
 
     [Fact]
     public void StatusFollowsProtected()
     {
-        Service.Reset("{\"status\": {\"protected\": true}}", NoEvents);
+        Service.Reset();
         using var app = new App(false);
         Assert.True(App.Until(() => Text(app) == "Sweep: protection is enabled"));
         Assert.Same(app.Get<object>("iconOn"), app.Do(() => app.Tray.Icon));
@@ -30,7 +28,7 @@ public class TrayTests
     [Fact]
     public void TokenFileIsReadForEveryPoll()
     {
-        Service.Reset("{\"status\": {\"protected\": true}}", NoEvents);
+        Service.Reset();
         using var app = new App(false);
         Assert.True(App.Until(() => Text(app) == "Sweep: protection is enabled"));
         Service.Token = "rotated";
@@ -47,7 +45,7 @@ public class TrayTests
         static string Events(int last, bool notify, params string[] hosts) =>
             $"{{\"last\": {last}, \"notify\": {notify.ToString().ToLower()}, \"sound\": false, \"events\": ["
             + string.Join(", ", hosts.Select((h, i) => $"{{\"id\": {last - hosts.Length + i + 1}, \"host\": \"{h}\"}}")) + "]}";
-        Service.Reset("{\"status\": {\"protected\": true}}", Events(2, true, "old.example", "older.example"));
+        Service.Reset(events: Events(2, true, "old.example", "older.example"));
         using var app = new App(false);
         var balloons = 0;
         app.Do(() => app.Tray.BalloonTipShown += (_, _) => balloons++);
@@ -70,7 +68,7 @@ public class TrayTests
     [Fact]
     public void QuitHidesTheTrayAndEndsTheLoop()
     {
-        Service.Reset("{\"status\": {\"protected\": true}}", NoEvents);
+        Service.Reset();
         using var app = new App(true);
         Assert.True(app.Do(() => app.Get<MainWindow>("window").Visible));
         app.Click("Quit Sweep");

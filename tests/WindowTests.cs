@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Sweep;
+
+public class WindowTests
+{
+    static MainWindow Window(App app) => app.Get<MainWindow>("window");
+
+    /// <summary>The page host as the renderer's stand-in fills it: the address first, then the page.</summary>
+    static Control Web(App app) => App.Field<Control>(Window(app), "web");
+
+    static string Address(App app) => app.Do(() => Web(app).Controls.Count > 0 ? Web(app).Controls[0].Text : "");
+
+    [Fact]
+    public void TrayOpensOneWindowOnEachView()
+    {
+        Service.Reset();
+        using var app = new App(false);
+        Assert.Null(Window(app));
+        MainWindow? window = null;
+        // The first Navigate comes before the page host is ready; the later ones after.
+        foreach (var (item, hash) in new[] { ("Statistics", "#statistics"), ("Settings", "#settings"), ("Open Sweep", "") })
+        {
+            app.Click(item);
+            window ??= Window(app);
+            Assert.True(App.Until(() => Address(app) == Program.Url("win") + hash));
+            Assert.Same(window, Window(app));
+        }
+    }
+
+    [Fact]
+    public void ClosingOnlyHidesTheWindow()
+    {
+        Service.Reset();
+        using var app = new App(true);
+        var window = Window(app);
+        app.Do(() => window.Close());
+        Assert.False(app.Do(() => window.Visible || window.IsDisposed));
+        var click = typeof(NotifyIcon).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        app.Do(() => click.Invoke(app.Tray, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
+        Assert.True(app.Do(() => window.Visible));
+        app.Do(() => window.Dispose());
+        app.Click("Open Sweep");
+        Assert.NotSame(window, Window(app));
+    }
+
+    [Fact]
+    public void RevealSelectsOnlyAnExistingPemFile()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var explorer = Path.Combine(folder, "explorer.exe");
+        File.WriteAllText(explorer, "#!/bin/sh\necho \"$@\" >> \"$0.log\"\n");
+        Process.Start("chmod", "+x " + explorer).WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var pem = Path.Combine(folder, "sweep.pem");
+        var other = Path.Combine(folder, "sweep.txt");
+        File.WriteAllText(pem, "");
+        File.WriteAllText(other, "");
+        Service.Reset();
+        Service.Page = string.Concat(new[] { folder + "/missing.pem", other, pem }.Select(file =>
+            $"<button onclick='chrome.webview.postMessage({{\"reveal\": \"{file}\"}})'>{file}</button>"));
+        using var app = new App(true);
+        Assert.True(App.Until(() => app.Do(() => Web(app).Controls.OfType<Button>().Count()) == 3));
+        app.Do(() => { foreach (var button in Web(app).Controls.OfType<Button>().ToList()) button.PerformClick(); });
+        Assert.True(App.Until(() => File.Exists(explorer + ".log")));
+        Assert.Equal($"/select,{pem}\n", File.ReadAllText(explorer + ".log"));
+    }
+
+    [Fact]
+    public void SignalOpensTheWindow()
+    {
+        Service.Reset();
+        using var app = new App(false);
+        // The shells of earlier tests wait on the same named event, and each signal wakes one of them.
+        Assert.True(App.Until(() => { Shell.SignalOpen(); return app.Do(() => Window(app)?.Visible == true); }));
+    }
+}
