@@ -58,12 +58,11 @@ public class WindowTests
         File.WriteAllText(explorer, "#!/bin/sh\necho \"$@\" >> \"$0.log\"\n");
         Process.Start("chmod", "+x " + explorer).WaitForExit();
         Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
-        var pem = Path.Combine(folder, "sweep.pem");
-        var other = Path.Combine(folder, "sweep.txt");
-        File.WriteAllText(pem, "");
+        var (missing, other, pem) = (folder + "/missing.pem", folder + "/sweep.txt", folder + "/sweep.pem");
         File.WriteAllText(other, "");
+        File.WriteAllText(pem, "");
         Service.Reset();
-        Service.Page = string.Concat(new[] { folder + "/missing.pem", other, pem }.Select(file =>
+        Service.Page = string.Concat(new[] { missing, other, pem }.Select(file =>
             $"<button onclick='chrome.webview.postMessage({{\"reveal\": \"{file}\"}})'>{file}</button>"));
         using var app = new App(true);
         Assert.True(App.Until(() => app.Do(() => Web(app).Controls.OfType<Button>().Count()) == 3));
