@@ -67,8 +67,9 @@ public class WindowTests
         using var app = new App(true);
         Assert.True(App.Until(() => app.Do(() => Web(app).Controls.OfType<Button>().Count()) == 3));
         app.Do(() => { foreach (var button in Web(app).Controls.OfType<Button>().ToList()) button.PerformClick(); });
-        Assert.True(App.Until(() => File.Exists(explorer + ".log")));
-        Assert.Equal($"/select,{pem}\n", File.ReadAllText(explorer + ".log"));
+        var log = explorer + ".log";
+        Assert.True(App.Until(() => File.Exists(log) && File.ReadAllText(log) != ""));
+        Assert.Equal($"/select,{pem}\n", File.ReadAllText(log));
     }
 
     [Fact]
