@@ -71,9 +71,10 @@ sealed class MainWindow : Form
         };
         web.CoreWebView2.NewWindowRequested += (_, e) =>
         {
-            // Setting Handled stops WebView2 from opening its own popup window.
+            // Setting Handled stops WebView2 from opening its own popup window. Web and mail links leave.
             e.Handled = true;
-            Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true });
+            if (e.Uri.StartsWith("https://") || e.Uri.StartsWith("mailto:"))
+                Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true });
         };
         // Navigate calls made before this point only stored their hash. Go shows the latest one.
         ready = true;

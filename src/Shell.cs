@@ -29,6 +29,8 @@ sealed class Shell : ApplicationContext
     /// A Forms timer ticks on the UI thread, so Poll touches the tray from there.
     /// </summary>
     readonly System.Windows.Forms.Timer timer = new() { Interval = 5000 };
+    /// <summary>A tick skips while a poll runs, so two polls never read one cursor.</summary>
+    Task poll = Task.CompletedTask;
 
     static Icon LoadIcon(string name) =>
         new(typeof(Shell).Assembly.GetManifestResourceStream(name)!);
@@ -52,7 +54,7 @@ sealed class Shell : ApplicationContext
         tray.ContextMenuStrip = menu;
         tray.MouseClick += (_, e) =>
         { if (e.Button == MouseButtons.Left) Open(""); };
-        timer.Tick += async (_, _) => await Poll();
+        timer.Tick += (_, _) => { if (poll.IsCompleted) poll = Poll(); };
         timer.Start();
         ui.CreateControl();
         // The tray icon is hidden before exiting so it doesn't linger after the process ends.
@@ -62,7 +64,7 @@ sealed class Shell : ApplicationContext
         Task.Run(() => { while (true) { signal.WaitOne(); ui.BeginInvoke(new Action(() => Open(""))); } });
         if (show) Open("");
         // The first poll runs now instead of waiting 5 seconds for the timer.
-        _ = Poll();
+        poll = Poll();
     }
 
     internal static void SignalOpen()
@@ -94,7 +96,7 @@ sealed class Shell : ApplicationContext
         try
         {
             var state = await Get("/api/state");
-            var status = state["status"] as Dictionary<string, object?>;
+            var status = (state.TryGetValue("status", out var st) ? st : null) as Dictionary<string, object?>;
             // Protection counts as on only for a boolean true. A missing value or any other type
             // shows as off.
             var protect = status != null && status.TryGetValue("protected", out var p) && p is bool b && b;

@@ -36,6 +36,7 @@ def page(view):
 {button('Check for updates', {'update': True})}
 {button('Show certificate', {'reveal': certificate})}
 <a href="https://example.org/news" target="_blank">News</a>
+<a href="http://example.org/" target="_blank">Plain news</a>
 </body></html>'''
 
 

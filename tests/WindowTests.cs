@@ -63,10 +63,15 @@ public class WindowTests
         File.WriteAllText(pem, "");
         Service.Reset();
         Service.Page = string.Concat(new[] { missing, other, pem }.Select(file =>
-            $"<button onclick='chrome.webview.postMessage({{\"reveal\": \"{file}\"}})'>{file}</button>"));
+            $"<button onclick='chrome.webview.postMessage({{\"reveal\": \"{file}\"}})'>{file}</button>"))
+            + "<a href='http://example.org/' target='_blank'>News</a>";
         using var app = new App(true);
         Assert.True(App.Until(() => app.Do(() => Web(app).Controls.OfType<Button>().Count()) == 3));
         app.Do(() => { foreach (var button in Web(app).Controls.OfType<Button>().ToList()) button.PerformClick(); });
+        // Only web and mail links in a new window go to the system, whose shell-execute throws here.
+        var link = app.Do(() => Web(app).Controls.OfType<LinkLabel>().Single());
+        app.Do(() => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }));
         var log = explorer + ".log";
         Assert.True(App.Until(() => File.Exists(log) && File.ReadAllText(log) != ""));
         Assert.Equal($"/select,{pem}\n", File.ReadAllText(log));
