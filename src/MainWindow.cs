@@ -28,7 +28,7 @@ sealed class MainWindow : Form
         Icon = new Icon(typeof(MainWindow).Assembly.GetManifestResourceStream("sweep.ico")!);
         ClientSize = new Size(900, 640);
         // ClientSize is what the page gets - the window's own size is that plus its frame.
-        MinimumSize = SizeFromClientSize(new Size(900, 640));
+        MinimumSize = SizeFromClientSize(ClientSize);
         StartPosition = FormStartPosition.CenterScreen;
         Controls.Add(web);
         Load += async (_, _) => await Init();
