@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -54,8 +55,7 @@ sealed class MainWindow : Form
             try
             {
                 // Only web and mail links the page asks for are handed to the system.
-                var msg = new JavaScriptSerializer().Deserialize<
-                    System.Collections.Generic.Dictionary<string, object?>>(e.WebMessageAsJson);
+                var msg = new JavaScriptSerializer().Deserialize<Dictionary<string, object?>>(e.WebMessageAsJson);
                 if (msg.TryGetValue("open", out var url) && url is string u
                     && (u.StartsWith("https://") || u.StartsWith("mailto:")))
                     Process.Start(new ProcessStartInfo(u) { UseShellExecute = true });
