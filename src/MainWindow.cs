@@ -56,9 +56,7 @@ sealed class MainWindow : Form
             {
                 // Only web and mail links the page asks for are handed to the system.
                 var msg = new JavaScriptSerializer().Deserialize<Dictionary<string, object?>>(e.WebMessageAsJson);
-                if (msg.TryGetValue("open", out var url) && url is string u
-                    && (u.StartsWith("https://") || u.StartsWith("mailto:")))
-                    Process.Start(new ProcessStartInfo(u) { UseShellExecute = true });
+                if (msg.TryGetValue("open", out var url) && url is string u) OpenInSystem(u);
                 // The page's update check goes to WinSparkle.
                 if (msg.ContainsKey("update") && Updater.On)
                     Updater.win_sparkle_check_update_with_ui();
@@ -71,14 +69,20 @@ sealed class MainWindow : Form
         };
         web.CoreWebView2.NewWindowRequested += (_, e) =>
         {
-            // Setting Handled stops WebView2 from opening its own popup window. Web and mail links leave.
+            // Setting Handled stops WebView2 from opening its own popup window.
             e.Handled = true;
-            if (e.Uri.StartsWith("https://") || e.Uri.StartsWith("mailto:"))
-                Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true });
+            OpenInSystem(e.Uri);
         };
         // Navigate calls made before this point only stored their hash. Go shows the latest one.
         ready = true;
         Go();
+    }
+
+    /// <summary>The page's links and its new windows share one rule for what may leave it.</summary>
+    static void OpenInSystem(string url)
+    {
+        if (url.StartsWith("https://") || url.StartsWith("mailto:"))
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 
     public void Navigate(string hash)
